@@ -13,7 +13,7 @@ public class Jobs
     static string Temp(string name) { Directory.CreateDirectory(Path.GetTempPath()); return Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + name); }
 
     /// <summary>Staff NV1, material VT01 (warn under 5) with 2 received, quote BG1 (230000 with VAT), invoice HD1.</summary>
-    static Ledger Sample()
+    internal static Ledger Sample()
     {
         var l = new Ledger();
         l.Put(0, "p", "NV1", "An", "Thợ"); l.Put(1, "m", "VT01", "Thép", "kg", "5");
