@@ -34,8 +34,9 @@ internal class Setup
                 if(File.Exists(exe)) File.Replace(temp, exe, null);
                 else File.Move(temp, exe);
             } finally { if(File.Exists(temp)) File.Delete(temp); }
-            dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+            dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
             var start = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
+            if (start == "") start = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "applications");
             Directory.CreateDirectory(start);
             dynamic sc = shell.CreateShortcut(Path.Combine(start, "Xưởng Sổ RC1.lnk"));
             sc.TargetPath = exe; sc.WorkingDirectory = root; sc.Description = "Xưởng Sổ Desktop"; sc.Save();
