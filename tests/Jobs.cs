@@ -10,7 +10,7 @@ using Xunit;
 /// <summary>One short test for each job of Xuong-So.exe (shared/JOBS.md), through the window.</summary>
 public class Jobs
 {
-    static string Temp(string name) { Directory.CreateDirectory(Path.GetTempPath()); return Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + name); }
+    internal static string Temp(string name) { Directory.CreateDirectory(Path.GetTempPath()); return Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + name); }
 
     /// <summary>Staff NV1, material VT01 (warn under 5) with 2 received, quote BG1 (230000 with VAT), invoice HD1.</summary>
     internal static Ledger Sample()

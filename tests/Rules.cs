@@ -7,14 +7,13 @@ using Xunit;
 /// <summary>The rules, branches and error paths that the jobs rest on, grouped by part.</summary>
 public class Rules
 {
-    static Ledger Sample() { return Jobs.Sample(); }
     static void Refused(string message, Action change) { Assert.Equal(message, Assert.Throws<ArgumentException>(change).Message); }
 
     // Unique codes ignoring case; codes in use can neither change nor go.
     [Fact]
     public void Codes()
     {
-        using (var l = Sample())
+        using (var l = Jobs.Sample())
         {
             Refused("Mã đã tồn tại.", () => l.Put(0, "p2", "nv1", "Bình", ""));
             l.Put(3, "pay", "2026-12", "NV1", "100", "", "", "");
@@ -32,7 +31,7 @@ public class Rules
     [Fact]
     public void StockNeverBelowZero()
     {
-        using (var l = Sample())
+        using (var l = Jobs.Sample())
         {
             l.Put(1, "m2", "VT02", "Gỗ", "tấm", "");
             Refused("Thao tác làm tồn kho âm.", () => l.Put(2, "out", "17/12/2026", "VT01", "Xuất", "3", "", "", "", ""));
@@ -44,11 +43,11 @@ public class Rules
         }
     }
 
-    // The three purchase VAT modes and the inputs each one refuses.
+    // The purchase VAT modes without a price, net of VAT and without VAT, which refuses a rate.
     [Fact]
     public void PurchaseVat()
     {
-        using (var l = Sample())
+        using (var l = Jobs.Sample())
         {
             Func<string, string, string, string[]> make = (price, mode, rate) => (string[])l.Call("Make", 2, "x", new[] { "17/12/2026", "VT01", "Nhập", "2", "", price, mode, rate });
             Assert.Equal(new[] { "2000", "200", "2200" }, make("1000", "Chưa gồm VAT", "10").Skip(8));
@@ -62,7 +61,7 @@ public class Rules
     [Fact]
     public void PayrollRules()
     {
-        using (var l = Sample())
+        using (var l = Jobs.Sample())
         {
             Refused("Nhập tháng theo YYYY-MM.", () => l.Put(3, "a", "12/2026", "NV1", "100", "", "", ""));
             l.Put(3, "a", "2026-12", "NV1", "100", "", "", "");
@@ -88,7 +87,7 @@ public class Rules
     [Fact]
     public void QuoteRules()
     {
-        using (var l = Sample())
+        using (var l = Jobs.Sample())
         {
             Refused("Một mã báo giá chỉ dùng cho một khách hàng.", () => l.Put(5, "q3", "bg1", "Khách B", "Tủ", "1", "10", "", "cái"));
             Refused("Thiếu ĐVT của mặt hàng.", () => l.Put(5, "q3", "BG1", "Khách A", "Tủ", "1", "10", "", ""));
@@ -101,9 +100,9 @@ public class Rules
     [Fact]
     public void QuoteFileRefusals()
     {
-        using (var l = Sample())
+        using (var l = Jobs.Sample())
         {
-            string pdf = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".pdf");
+            string pdf = Jobs.Temp(".pdf");
             l.Nav("Báo giá"); l.Pick(1);
             l.Act("Xuất báo giá", Ledger.Choose(0, 1, 0), Ledger.Press("OK"), Ledger.Choose(0, 0, 1), Ledger.SaveAs(pdf), Ledger.Press("OK"));
             Assert.Equal(new[] { "Nhập VAT cho món này trước khi chọn Đã gồm VAT.", "Đuôi tệp không khớp định dạng đã chọn." }, l.Messages);
@@ -115,7 +114,7 @@ public class Rules
     [Fact]
     public void OrderRules()
     {
-        using (var l = Sample())
+        using (var l = Jobs.Sample())
         {
             l.Nav("Báo giá"); l.Pick(0);
             l.Act("Tạo đơn từ báo giá", Ledger.Press("Cancel"));
@@ -134,7 +133,7 @@ public class Rules
     [Fact]
     public void InvoiceRules()
     {
-        using (var l = Sample())
+        using (var l = Jobs.Sample())
         {
             Refused("Đã thu không được lớn hơn hóa đơn.", () => l.Put(6, "i2", "HD2", "BG1", "100", "101"));
         }
@@ -161,7 +160,7 @@ public class Rules
     [Fact]
     public void BackupRefusesLiveStore()
     {
-        using (var l = Sample())
+        using (var l = Jobs.Sample())
         {
             l.Call("Save"); string store = l.Store;
             l.Nav(null); l.Act("Sao lưu dữ liệu", Ledger.SaveAs(l.StoreFile), Ledger.Press("OK"));
