@@ -156,16 +156,19 @@ public class Jobs
         }
     }
 
-    // Job 10: a whole quote with VAT as XLSX.
+    // Job 10: a whole quote with VAT as XLSX; an item name of 60 lines, taller than a PDF page, still gives a PDF.
     [Fact]
     public void QuoteFile()
     {
         using (var l = Sample())
         {
-            string file = Temp(".xlsx");
+            string file = Temp(".xlsx"), pdf = Temp(".pdf");
             l.Nav("Báo giá"); l.Pick(0); l.Act("Xuất báo giá", Ledger.Choose(1, 0, 1), Ledger.SaveAs(file));
             using (var z = ZipFile.OpenRead(file)) using (var r = new StreamReader(z.GetEntry("xl/worksheets/sheet1.xml").Open()))
                 Assert.Contains("210000", r.ReadToEnd());
+            l.Put(5, "q1", "BG1", "Khách A", string.Join("\n", Enumerable.Repeat("Tủ", 60)), "2", "100000", "10", "cái");
+            l.Nav("Báo giá"); l.Pick(0); l.Act("Xuất báo giá", Ledger.Choose(0, 0, 0), Ledger.SaveAs(pdf));
+            Assert.StartsWith("%PDF-1.4", File.ReadAllText(pdf));
         }
     }
 

@@ -127,8 +127,9 @@ class QuoteFiles
                     for (int i = 1; i < 4; i++) g.DrawString(string.Join(" ", rows[i]), t, ink, new RectangleF(82, 181 + (i - 1) * 65, 1070, 61));
                     float y = 402;
                     // A line's height is its wrapped height plus 11, at least 26 pixels; a line
-                    // that would pass y 1620 moves to the next page.
-                    while (q < lines.Count) { float h = Math.Max(26, g.MeasureString(lines[q], t, 1068).Height + 11); if (y + h > 1620) break; g.DrawString(lines[q], t, ink, new RectangleF(85, y, 1070, h)); y += h; q++; }
+                    // that would pass y 1620 moves to the next page, or is cut at 1620 when it
+                    // already starts the page.
+                    while (q < lines.Count) { float h = Math.Max(26, g.MeasureString(lines[q], t, 1068).Height + 11); if (y + h > 1620 && y > 402) break; g.DrawString(lines[q], t, ink, new RectangleF(85, y, 1070, Math.Min(h, 1620 - y))); y += h; q++; }
                     g.DrawString("Xưởng Sổ Desktop  |  Trang " + (pages.Count + 1), t, ink, 82, 1665);
                     bmp.Save(m, ImageFormat.Jpeg); pages.Add(m.ToArray());
                 }
