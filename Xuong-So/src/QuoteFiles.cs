@@ -21,7 +21,7 @@ using System.Xml;
 
 class QuoteFiles
 {
-    static readonly string Main = "http://schemas.openxmlformats.org/";
+    static readonly string OpenXml = "http://schemas.openxmlformats.org/";
     static readonly string Office = "http://schemas.openxmlformats.org/officeDocument/2006/relationships/";
     static readonly string Rel = "http://schemas.openxmlformats.org/package/2006/relationships";
     /// <summary>
@@ -58,7 +58,7 @@ class QuoteFiles
     /// Arguments come in pairs of part path and content-type suffix, so an odd count would fail on
     /// a[i + 1].
     /// </summary>
-    static string Types(params string[] a) { var b = new StringBuilder("<Types xmlns=\"" + Main + "package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/>"); for (int i = 0; i < a.Length; i += 2) b.Append("<Override PartName=\"/" + a[i] + "\" ContentType=\"application/vnd.openxmlformats-officedocument." + a[i + 1] + "+xml\"/>"); return b.Append("</Types>").ToString(); }
+    static string Types(params string[] a) { var b = new StringBuilder("<Types xmlns=\"" + OpenXml + "package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/>"); for (int i = 0; i < a.Length; i += 2) b.Append("<Override PartName=\"/" + a[i] + "\" ContentType=\"application/vnd.openxmlformats-officedocument." + a[i + 1] + "+xml\"/>"); return b.Append("</Types>").ToString(); }
     static void Xlsx(Stream f, IList<string[]> rows) {
         // leaveOpen keeps the file stream open after the archive writes its directory, so Write
         // still closes it.
@@ -66,7 +66,7 @@ class QuoteFiles
             Part(z, "[Content_Types].xml", Types("xl/workbook.xml", "spreadsheetml.sheet.main", "xl/worksheets/sheet1.xml", "spreadsheetml.worksheet"));
             Part(z, "_rels/.rels", Relationships("rId1", "officeDocument", "xl/workbook.xml"));
             Part(z, "xl/_rels/workbook.xml.rels", Relationships("rId1", "worksheet", "worksheets/sheet1.xml"));
-            var ns = Main + "spreadsheetml/2006/main";
+            var ns = OpenXml + "spreadsheetml/2006/main";
             // The r prefix needs the relationships namespace without the trailing slash that
             // Office keeps for building type URIs.
             Part(z, "xl/workbook.xml", "<workbook xmlns=\"" + ns + "\" xmlns:r=\"" + Office.TrimEnd('/') + "\"><sheets><sheet name=\"Bao gia\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>");
@@ -82,7 +82,7 @@ class QuoteFiles
         using (var z = new ZipArchive(f, ZipArchiveMode.Create, true)) {
             Part(z, "[Content_Types].xml", Types("word/document.xml", "wordprocessingml.document.main"));
             Part(z, "_rels/.rels", Relationships("rId1", "officeDocument", "word/document.xml"));
-            var b = new StringBuilder("<w:document xmlns:w=\"" + Main + "wordprocessingml/2006/main\"><w:body>");
+            var b = new StringBuilder("<w:document xmlns:w=\"" + OpenXml + "wordprocessingml/2006/main\"><w:body>");
             // Title and header rows become paragraphs with cells joined by spaces; only the title
             // row, matched by reference, is bold.
             foreach (var x in rows.Take(4)) b.Append(WordP(string.Join(" ", x), x == rows[0]));
@@ -114,7 +114,7 @@ class QuoteFiles
         // Row 4 is skipped; each item row gives three lines and a blank spacer, numbered from 1 at
         // row 5, and an empty VAT cell shows a dash. Other rows give one summary line, with a
         // value only when a second cell exists.
-        for (int r = 4; r < rows.Count; r++) { var row = rows[r]; if (r == 4) continue; if (row.Length == 7) { lines.Add((r - 4) + ". " + row[0]); lines.Add("ĐVT: " + row[1] + "    ·    SL: " + Show(row[2]) + "    ·    Đơn giá: " + Show(row[3]) + " đ"); lines.Add("Trước VAT: " + Show(row[4]) + " đ    |    VAT: " + (row[5] == "" ? "—" : Show(row[5]) + " đ") + "    |    Tổng công bố: " + Show(row[6]) + " đ"); lines.Add(""); } else lines.Add(row[0] + (row.Length > 1 ? ": " + Show(row[1]) + " đ" : "")); }
+        for (int r = 5; r < rows.Count; r++) { var row = rows[r]; if (row.Length == 7) { lines.Add((r - 4) + ". " + row[0]); lines.Add("ĐVT: " + row[1] + "    ·    SL: " + Show(row[2]) + "    ·    Đơn giá: " + Show(row[3]) + " đ"); lines.Add("Trước VAT: " + Show(row[4]) + " đ    |    VAT: " + (row[5] == "" ? "—" : Show(row[5]) + " đ") + "    |    Tổng công bố: " + Show(row[6]) + " đ"); lines.Add(""); } else lines.Add(row[0] + (row.Length > 1 ? ": " + Show(row[1]) + " đ" : "")); }
         var pages = new List<byte[]>();
         using (var t = new Font("Segoe UI", 23, FontStyle.Regular, GraphicsUnit.Pixel)) using (var b = new Font("Segoe UI", 42, FontStyle.Bold, GraphicsUnit.Pixel)) using (var ink = new SolidBrush(Color.FromArgb(23, 46, 39))) using (var wash = new SolidBrush(Color.FromArgb(228, 243, 235))) {
             int q = 0;
