@@ -12,7 +12,6 @@ using System;
 
 using System.Collections.Generic;
 
-using System.ComponentModel;
 
 
 using System.Data;
@@ -302,10 +301,10 @@ void ShowOrder(DataRow row){if(row==null)return;using(var f=new Form{Text="Đơn
 void TestQuoteOrder(){var q1=T(5).Rows.Find("q1");Reject(()=>OrderFromQuote(q1,true));Assert(T(7).Rows.Count==0);var first=OrderFromQuote(q1,false);Assert(D(first,9)==210000m && db.Tables["OrderLines"].Rows.Count==2);Assert(ReferenceEquals(OrderFromQuote(q1,false),first) && T(7).Rows.Count==1);
  // Raising line A to 120 000 makes the quote 240000 + 24000 + 10000 = 274000, while the frozen
  // order keeps 210000 and its copied item name.
- decimal sealed1=D(first,9);Put(5,"q1",new[]{"BG1","Khách mẫu","A đổi giá","2","120 000","10","cái"});Assert(QuoteTotal("BG1")==274000m && D(first,9)==sealed1 && S(db.Tables["OrderLines"].Rows[0],1)=="A");
+ decimal frozenTotal=D(first,9);Put(5,"q1",new[]{"BG1","Khách mẫu","A đổi giá","2","120 000","10","cái"});Assert(QuoteTotal("BG1")==274000m && D(first,9)==frozenTotal && S(db.Tables["OrderLines"].Rows[0],1)=="A");
  // BG2's single line of 20000 at 10 % gives 22000; both orders and all three lines must survive a
  // save and reload.
- var v=OrderFromQuote(T(5).Rows.Find("v1"),true);Assert(D(v,9)==22000m);Save();db=LoadData();Assert(T(7).Rows.Count==2 && D(T(7).Rows[0],9)==sealed1 && db.Tables["OrderLines"].Rows.Count==3);}
+ var v=OrderFromQuote(T(5).Rows.Find("v1"),true);Assert(D(v,9)==22000m);Save();db=LoadData();Assert(T(7).Rows.Count==2 && D(T(7).Rows[0],9)==frozenTotal && db.Tables["OrderLines"].Rows.Count==3);}
 
 /// <summary>
 /// Builds the rows passed to QuoteFiles.Write: four heading rows, then either one item row for the
@@ -447,7 +446,7 @@ string[] Make(int i,string id,string[] v){
  Action<int> need=delegate(int j){if(v[j]=="")throw new ArgumentException("Thiếu: "+Names[i][j+1]);};
  // num rewrites a field as invariant text, with blank becoming "0".
  Action<int> num=delegate(int j){v[j]=F(N(v[j],true));};
- var combinedView=v.ToList();
+ var stored=v.ToList();
  switch(i){
  // A blank staff code becomes "NV-" followed by eight upper-case hex characters from a new GUID.
  case 0: if(v[0]=="")v[0]="NV-"+Guid.NewGuid().ToString("N").Substring(0,8).ToUpperInvariant();need(1);break;
@@ -478,18 +477,18 @@ string[] Make(int i,string id,string[] v){
   // The month must be exactly yyyy-MM, and an employee may have only one payroll row per month.
   DateTime m;if(!DateTime.TryParseExact(v[0],"yyyy-MM",CultureInfo.InvariantCulture,DateTimeStyles.None,out m))throw new ArgumentException("Nhập tháng theo YYYY-MM.");if(Lookup(0,v[1])==null)throw new ArgumentException("Chưa có mã nhân viên này.");if(T(3).AsEnumerable().Any(r=>S(r,0)!=id && Eq(S(r,2),v[1]) && S(r,1)==v[0]))throw new ArgumentException("Đã có bảng lương của nhân viên trong tháng này.");
   // Net pay is base + bonus − advance − other deductions, and a negative result is rejected.
-  for(int j=2;j<6;j++)num(j);decimal net=N(v[2],false)+N(v[3],false)-N(v[4],false)-N(v[5],false);if(net<0)throw new ArgumentException("Thực nhận âm. Kiểm tra số liệu.");combinedView=v.ToList();combinedView.Add(F(net));return combinedView.ToArray();
+  for(int j=2;j<6;j++)num(j);decimal net=N(v[2],false)+N(v[3],false)-N(v[4],false)-N(v[5],false);if(net<0)throw new ArgumentException("Thực nhận âm. Kiểm tra số liệu.");stored=v.ToList();stored.Add(F(net));return stored.ToArray();
  }
  // A blank price becomes ceil((materials + extra) / qty / (1 − margin/100)); unit cost is rounded
  // to 2 decimals, and profit uses whichever price applies.
- case 4:{need(0);decimal q=N(v[1],false);if(q<=0)throw new ArgumentException("Số lượng phải lớn hơn 0.");decimal materials=N(v[2],true),extra=N(v[3],true),margin=N(v[4],true);if(margin>=100)throw new ArgumentException("Biên lợi nhuận phải dưới 100%.");decimal price=v[5]==""?Math.Ceiling((materials+extra)/q/(1-margin/100)):N(v[5],false);for(int j=1;j<=4;j++)num(j);if(v[5]!="")num(5);combinedView=v.ToList();combinedView.Add(F(Math.Round((materials+extra)/q,2)));combinedView.Add(F(price));combinedView.Add(F(price*q-(materials+extra)));return combinedView.ToArray();}
+ case 4:{need(0);decimal q=N(v[1],false);if(q<=0)throw new ArgumentException("Số lượng phải lớn hơn 0.");decimal materials=N(v[2],true),extra=N(v[3],true),margin=N(v[4],true);if(margin>=100)throw new ArgumentException("Biên lợi nhuận phải dưới 100%.");decimal price=v[5]==""?Math.Ceiling((materials+extra)/q/(1-margin/100)):N(v[5],false);for(int j=1;j<=4;j++)num(j);if(v[5]!="")num(5);stored=v.ToList();stored.Add(F(Math.Round((materials+extra)/q,2)));stored.Add(F(price));stored.Add(F(price*q-(materials+extra)));return stored.ToArray();}
  case 5:{
   // The unit is the seventh input and is required.
   need(0);need(1);need(2);if(v[6]=="")throw new ArgumentException("Thiếu ĐVT của mặt hàng.");
   // Every row of a quote code must name the same customer, ignoring case.
   if(T(5).AsEnumerable().Any(r=>S(r,0)!=id && Eq(S(r,1),v[0]) && !Eq(S(r,2),v[1])))throw new ArgumentException("Một mã báo giá chỉ dùng cho một khách hàng.");
   // A blank rate counts as 0 here but stays blank in storage.
-  decimal qq=N(v[3],false);if(qq<=0)throw new ArgumentException("Số lượng phải lớn hơn 0.");decimal before=Vnd(qq*N(v[4],false)),vat=N(v[5],true);if(vat>100)throw new ArgumentException("VAT không vượt quá 100%.");
+  decimal q=N(v[3],false);if(q<=0)throw new ArgumentException("Số lượng phải lớn hơn 0.");decimal before=Vnd(q*N(v[4],false)),vat=N(v[5],true);if(vat>100)throw new ArgumentException("VAT không vượt quá 100%.");
   // Stored order: the six typed values, net, VAT, total, then the unit in column 10.
   decimal tax=Vnd(before*vat/100);num(3);num(4);if(v[5]!="")num(5);return v.Take(6).Concat(new[]{F(before),F(tax),F(before+tax),v[6]}).ToArray();}
  // Paid may be blank (0) but not above the invoice. The difference is saved against the current
@@ -510,7 +509,7 @@ decimal QuoteTotal(string code){return T(5).AsEnumerable().Where(r=>Eq(S(r,1),co
 /// </summary>
 void Put(int i,string id,string[] values){string[] v=Make(i,id,values);DataRow row=T(i).Rows.Find(id);if(row!=null && (i==0||i==1||i==5)){if(!Eq(S(row,1),v[0]) && Referenced(i,S(row,1)))throw new ArgumentException("Không đổi mã đã dùng trong chứng từ liên quan.");}
  // The ID goes first; an existing row is overwritten in full through ItemArray.
- var arr=new object[]{id}.Concat(v.Cast<object>()).ToArray();if(row==null)T(i).Rows.Add(arr);else row.ItemArray=arr;}
+ var arr=new object[]{id}.Concat(v).ToArray();if(row==null)T(i).Rows.Add(arr);else row.ItemArray=arr;}
 
 /// <summary>
 /// Counts payroll rows for staff codes, stock movements for material codes and invoices for quote
