@@ -4,7 +4,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
-/// <summary>Job 17: Setup.exe's own Main, its questions answered as a user would.</summary>
+/// <summary>Setup.exe's own Main, its questions answered as a user would.</summary>
 public class Installer
 {
     static readonly MethodInfo Main = Assembly.LoadFrom(Path.Combine(Ledger.Base, "Setup.exe")).GetType("Setup").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);

@@ -13,7 +13,7 @@ public class Rules
     [Fact]
     public void Codes()
     {
-        using (var l = Jobs.Sample())
+        using (var l = Window.Sample())
         {
             Refused("Mã đã tồn tại.", () => l.Put(0, "p2", "nv1", "Bình", ""));
             l.Put(3, "pay", "2026-12", "NV1", "100", "", "", "");
@@ -31,7 +31,7 @@ public class Rules
     [Fact]
     public void StockNeverBelowZero()
     {
-        using (var l = Jobs.Sample())
+        using (var l = Window.Sample())
         {
             l.Put(1, "m2", "VT02", "Gỗ", "tấm", "");
             Refused("Thao tác làm tồn kho âm.", () => l.Put(2, "out", "17/12/2026", "VT01", "Xuất", "3", "", "", "", ""));
@@ -47,7 +47,7 @@ public class Rules
     [Fact]
     public void PurchaseVat()
     {
-        using (var l = Jobs.Sample())
+        using (var l = Window.Sample())
         {
             Func<string, string, string, string[]> make = (price, mode, rate) => (string[])l.Call("Make", 2, "x", new[] { "17/12/2026", "VT01", "Nhập", "2", "", price, mode, rate });
             Assert.Equal(new[] { "2000", "200", "2200" }, make("1000", "Chưa gồm VAT", "10").Skip(8));
@@ -61,7 +61,7 @@ public class Rules
     [Fact]
     public void PayrollRules()
     {
-        using (var l = Jobs.Sample())
+        using (var l = Window.Sample())
         {
             Refused("Nhập tháng theo YYYY-MM.", () => l.Put(3, "a", "12/2026", "NV1", "100", "", "", ""));
             l.Put(3, "a", "2026-12", "NV1", "100", "", "", "");
@@ -87,7 +87,7 @@ public class Rules
     [Fact]
     public void QuoteRules()
     {
-        using (var l = Jobs.Sample())
+        using (var l = Window.Sample())
         {
             Refused("Một mã báo giá chỉ dùng cho một khách hàng.", () => l.Put(5, "q3", "bg1", "Khách B", "Tủ", "1", "10", "", "cái"));
             Refused("Thiếu ĐVT của mặt hàng.", () => l.Put(5, "q3", "BG1", "Khách A", "Tủ", "1", "10", "", ""));
@@ -100,9 +100,9 @@ public class Rules
     [Fact]
     public void QuoteFileRefusals()
     {
-        using (var l = Jobs.Sample())
+        using (var l = Window.Sample())
         {
-            string pdf = Jobs.Temp(".pdf");
+            string pdf = Window.Temp(".pdf");
             l.Nav("Báo giá"); l.Pick(1);
             l.Act("Xuất báo giá", Ledger.Choose(0, 1, 0), Ledger.Press("OK"), Ledger.Choose(0, 0, 1), Ledger.SaveAs(pdf), Ledger.Press("OK"));
             Assert.Equal(new[] { "Nhập VAT cho món này trước khi chọn Đã gồm VAT.", "Đuôi tệp không khớp định dạng đã chọn." }, l.Messages);
@@ -114,7 +114,7 @@ public class Rules
     [Fact]
     public void OrderRules()
     {
-        using (var l = Jobs.Sample())
+        using (var l = Window.Sample())
         {
             l.Nav("Báo giá"); l.Pick(0);
             l.Act("Tạo đơn từ báo giá", Ledger.Press("Cancel"));
@@ -133,7 +133,7 @@ public class Rules
     [Fact]
     public void InvoiceRules()
     {
-        using (var l = Jobs.Sample())
+        using (var l = Window.Sample())
         {
             Refused("Đã thu không được lớn hơn hóa đơn.", () => l.Put(6, "i2", "HD2", "BG1", "100", "101"));
         }
@@ -160,7 +160,7 @@ public class Rules
     [Fact]
     public void BackupRefusesLiveStore()
     {
-        using (var l = Jobs.Sample())
+        using (var l = Window.Sample())
         {
             l.Call("Save"); string store = l.Store;
             l.Nav(null); l.Act("Sao lưu dữ liệu", Ledger.SaveAs(l.StoreFile), Ledger.Press("OK"));

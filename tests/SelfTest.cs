@@ -5,7 +5,7 @@ using Xunit;
 
 public class SelfTest
 {
-    // Job 16: the built exe run as a user runs it, with --self-test and an existing folder.
+    // The built exe run as a user runs it, with --self-test and an existing folder.
     [Fact]
     public void SelfTestWritesPassAndQuoteFiles()
     {

@@ -7,8 +7,8 @@ using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
-/// <summary>One short test for each job of Xuong-So.exe (shared/JOBS.md), through the window.</summary>
-public class Jobs
+/// <summary>One short test for each thing a user does in Xuong-So.exe, through its window.</summary>
+public class Window
 {
     internal static string Temp(string name) { Directory.CreateDirectory(Path.GetTempPath()); return Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + name); }
 
@@ -23,7 +23,7 @@ public class Jobs
         return l;
     }
 
-    // Job 1: Main opens the window on an empty ledger with the dashboard.
+    // Main opens the window on an empty ledger with the dashboard.
     [Fact]
     public void StartShowsEmptyDashboard()
     {
@@ -36,7 +36,7 @@ public class Jobs
         Assert.StartsWith("Nhân sự: 0", shown);
     }
 
-    // Job 2: counts, receivables and the low-stock warning.
+    // Counts, receivables and the low-stock warning.
     [Fact]
     public void Dashboard()
     {
@@ -48,7 +48,7 @@ public class Jobs
         }
     }
 
-    // Job 3: the whole ledger as XML in a chosen file.
+    // The whole ledger as XML in a chosen file.
     [Fact]
     public void Backup()
     {
@@ -61,7 +61,7 @@ public class Jobs
         }
     }
 
-    // Job 4: add with a blank code, edit, delete.
+    // Add with a blank code, edit, delete.
     [Fact]
     public void Staff()
     {
@@ -76,7 +76,7 @@ public class Jobs
         }
     }
 
-    // Job 5: add, edit, delete, with the current stock column.
+    // Add, edit, delete, with the current stock column.
     [Fact]
     public void Materials()
     {
@@ -91,7 +91,7 @@ public class Jobs
         }
     }
 
-    // Job 6: a receipt with VAT picked in the combo box, edited, then a later issue deleted.
+    // A receipt with VAT picked in the combo box, edited, then a later issue deleted.
     [Fact]
     public void StockMovements()
     {
@@ -108,7 +108,7 @@ public class Jobs
         }
     }
 
-    // Job 7: net pay = base + bonus − advance − deductions; edit and delete.
+    // Net pay = base + bonus − advance − deductions; edit and delete.
     [Fact]
     public void Payroll()
     {
@@ -123,7 +123,7 @@ public class Jobs
         }
     }
 
-    // Job 8: unit cost, price from margin and expected profit.
+    // Unit cost, price from margin and expected profit.
     [Fact]
     public void Costing()
     {
@@ -138,7 +138,7 @@ public class Jobs
         }
     }
 
-    // Job 9: quote lines with VAT per line and the quote total.
+    // Quote lines with VAT per line and the quote total.
     [Fact]
     public void Quotes()
     {
@@ -156,7 +156,7 @@ public class Jobs
         }
     }
 
-    // Job 10: a whole quote with VAT as XLSX; an item name of 60 lines, taller than a PDF page, still gives a PDF.
+    // A whole quote with VAT as XLSX; an item name of 60 lines, taller than a PDF page, still gives a PDF.
     [Fact]
     public void QuoteFile()
     {
@@ -172,7 +172,7 @@ public class Jobs
         }
     }
 
-    // Job 11: all lines frozen into an order with VAT, then shown.
+    // All lines frozen into an order with VAT, then shown.
     [Fact]
     public void OrderFromQuote()
     {
@@ -186,7 +186,7 @@ public class Jobs
         }
     }
 
-    // Job 12: amount still owed and live difference from the quote total; edit and delete.
+    // Amount still owed and live difference from the quote total; edit and delete.
     [Fact]
     public void Invoices()
     {
@@ -203,7 +203,7 @@ public class Jobs
         }
     }
 
-    // Job 13: the order's lines through Xem chi tiết and through a double-click.
+    // The order's lines through Xem chi tiết and through a double-click.
     [Fact]
     public void Orders()
     {
@@ -218,7 +218,7 @@ public class Jobs
         }
     }
 
-    // Job 14: the shown section as UTF-8 CSV with a BOM, formula-like cells made safe.
+    // The shown section as UTF-8 CSV with a BOM, formula-like cells made safe.
     [Fact]
     public void CsvExport()
     {
@@ -232,7 +232,7 @@ public class Jobs
         }
     }
 
-    // Job 15: each change is saved at once, keeps a .bak and survives a restart.
+    // Each change is saved at once, keeps a .bak and survives a restart.
     [Fact]
     public void Saving()
     {
